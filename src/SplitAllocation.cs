@@ -9,8 +9,8 @@ namespace LootVote
     internal enum SplitChoice
     {
         /// <summary>No choice made.</summary>
-        None,
-        Keep,
+        Undecided,
+        Take,
         Give,
         /// <summary>Decline the share outright, handed to the people keeping theirs.</summary>
         Reject

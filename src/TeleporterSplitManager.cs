@@ -135,7 +135,7 @@ namespace LootVote
 			{
 				// Yellows still get their own vote. This event waits for them before it starts.
 				batch.YellowVotes.Add(pickupController);
-				VoteManager.Enqueue(pickupController, candidates: null);
+				VoteManager.Enqueue(pickupController, initiator: null);
 			}
 			else
 			{

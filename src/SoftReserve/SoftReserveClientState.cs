@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using HG;
 using LootVote.Networking;
 using RoR2;
 using UnityEngine;

@@ -5,7 +5,6 @@ using LootVote.Networking;
 using R2API.Networking;
 using R2API.Networking.Interfaces;
 using RoR2;
-using RoR2.Networking;
 using UnityEngine.Networking;
 
 namespace LootVote.SoftReserve

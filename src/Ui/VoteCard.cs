@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using LootVote.Networking;
 using RoR2;
+using RoR2.ContentManagement;
 using RoR2.UI;
 using TMPro;
 using UnityEngine;
@@ -307,7 +308,7 @@ internal class VoteCard : MonoBehaviour
         _card = card;
 
         // The queued cards go in first, so they sit behind the front panel.
-        UiFactory.Vertical(_card);
+        UiFactory.Vertical(_card, 0f);
         BuildBackCards();
 
         Image front = CardParts.CreatePanel(_card, hud, out _cardBorder);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using HG;
 using LootVote.Networking;
 using R2API.Networking;
 using R2API.Networking.Interfaces;
