@@ -15,17 +15,17 @@ namespace LootVote.Networking
         public void Serialize(NetworkWriter writer)
         {
             writer.Write(SplitId);
-            MessageArrays.Write(writer, PickupIndices);
-            VoteCandidate.WriteAll(writer, Candidates);
-            MessageArrays.Write(writer, YellowsWon);
+            MessageArrays.Write(writer, PickupIndices, writer.Write);
+            MessageArrays.Write(writer, Candidates, candidate => candidate.Serialize(writer));
+            MessageArrays.Write(writer, YellowsWon, writer.Write);
         }
 
         public void Deserialize(NetworkReader reader)
         {
             SplitId = reader.ReadInt32();
-            PickupIndices = MessageArrays.ReadInts(reader);
-            Candidates = VoteCandidate.ReadAll(reader);
-            YellowsWon = MessageArrays.ReadInts(reader);
+            PickupIndices = MessageArrays.Read(reader, reader.ReadInt32);
+            Candidates = MessageArrays.Read(reader, () => VoteCandidate.Deserialize(reader));
+            YellowsWon = MessageArrays.Read(reader, reader.ReadInt32);
         }
 
         public void OnReceived()
@@ -78,25 +78,17 @@ namespace LootVote.Networking
         public void Serialize(NetworkWriter writer)
         {
             writer.Write(SplitId);
-            writer.Write(Choices.Length);
-            foreach (SplitChoice choice in Choices)
-            {
-                writer.Write((byte)choice);
-            }
-            MessageArrays.Write(writer, Targets);
-            MessageArrays.Write(writer, PickupIndices);
+            MessageArrays.Write(writer, Choices, choice => writer.Write((byte)choice));
+            MessageArrays.Write(writer, Targets, writer.Write);
+            MessageArrays.Write(writer, PickupIndices, writer.Write);
         }
 
         public void Deserialize(NetworkReader reader)
         {
             SplitId = reader.ReadInt32();
-            Choices = new SplitChoice[reader.ReadInt32()];
-            for (int i = 0; i < Choices.Length; i++)
-            {
-                Choices[i] = (SplitChoice)reader.ReadByte();
-            }
-            Targets = MessageArrays.ReadInts(reader);
-            PickupIndices = MessageArrays.ReadInts(reader);
+            Choices = MessageArrays.Read(reader, () => (SplitChoice)reader.ReadByte());
+            Targets = MessageArrays.Read(reader, reader.ReadInt32);
+            PickupIndices = MessageArrays.Read(reader, reader.ReadInt32);
         }
 
         public void OnReceived()

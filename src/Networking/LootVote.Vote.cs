@@ -1,3 +1,4 @@
+using System;
 using LootVote.Ui;
 using R2API.Networking.Interfaces;
 using UnityEngine.Networking;
@@ -30,64 +31,26 @@ namespace LootVote.Networking
             writer.Write(BodyIndex);
             writer.Write(IsReserver);
         }
-
-        public static void WriteAll(NetworkWriter writer, VoteCandidate[] candidates)
-        {
-            writer.Write(candidates.Length);
-            foreach (VoteCandidate candidate in candidates)
-            {
-                candidate.Serialize(writer);
-            }
-        }
-
-        public static VoteCandidate[] ReadAll(NetworkReader reader)
-        {
-            var candidates = new VoteCandidate[reader.ReadInt32()];
-            for (int i = 0; i < candidates.Length; i++)
-            {
-                candidates[i] = Deserialize(reader);
-            }
-            return candidates;
-        }
     }
 
-    // Arrays of numbers and flags, each written as its length and then its entries.
+    // Arrays are written as their length and then their entries.
     internal static class MessageArrays
     {
-        public static void Write(NetworkWriter writer, int[] values)
+        public static void Write<T>(NetworkWriter writer, T[] values, Action<T> writeOne)
         {
             writer.Write(values.Length);
-            foreach (int value in values)
+            foreach (T value in values)
             {
-                writer.Write(value);
+                writeOne(value);
             }
         }
 
-        public static void Write(NetworkWriter writer, bool[] values)
+        public static T[] Read<T>(NetworkReader reader, Func<T> readOne)
         {
-            writer.Write(values.Length);
-            foreach (bool value in values)
-            {
-                writer.Write(value);
-            }
-        }
-
-        public static int[] ReadInts(NetworkReader reader)
-        {
-            var values = new int[reader.ReadInt32()];
+            var values = new T[reader.ReadInt32()];
             for (int i = 0; i < values.Length; i++)
             {
-                values[i] = reader.ReadInt32();
-            }
-            return values;
-        }
-
-        public static bool[] ReadBools(NetworkReader reader)
-        {
-            var values = new bool[reader.ReadInt32()];
-            for (int i = 0; i < values.Length; i++)
-            {
-                values[i] = reader.ReadBoolean();
+                values[i] = readOne();
             }
             return values;
         }
@@ -116,7 +79,7 @@ namespace LootVote.Networking
             writer.Write(RecycledFromIndex);
             writer.Write(QueuedCount);
             writer.Write(DurationSeconds);
-            VoteCandidate.WriteAll(writer, Candidates);
+            MessageArrays.Write(writer, Candidates, candidate => candidate.Serialize(writer));
         }
 
         public void Deserialize(NetworkReader reader)
@@ -129,7 +92,7 @@ namespace LootVote.Networking
             RecycledFromIndex = reader.ReadInt32();
             QueuedCount = reader.ReadInt32();
             DurationSeconds = reader.ReadSingle();
-            Candidates = VoteCandidate.ReadAll(reader);
+            Candidates = MessageArrays.Read(reader, () => VoteCandidate.Deserialize(reader));
         }
 
         public void OnReceived()
@@ -187,11 +150,11 @@ namespace LootVote.Networking
         public void Serialize(NetworkWriter writer)
         {
             writer.Write(VoteId);
-            MessageArrays.Write(writer, Counts);
-            MessageArrays.Write(writer, Skipped);
-            MessageArrays.Write(writer, Declined);
-            MessageArrays.Write(writer, HasVoted);
-            MessageArrays.Write(writer, VotedFor);
+            MessageArrays.Write(writer, Counts, writer.Write);
+            MessageArrays.Write(writer, Skipped, writer.Write);
+            MessageArrays.Write(writer, Declined, writer.Write);
+            MessageArrays.Write(writer, HasVoted, writer.Write);
+            MessageArrays.Write(writer, VotedFor, writer.Write);
             writer.Write(VotedCount);
             writer.Write(VoterCount);
             writer.Write(QueuedCount);
@@ -201,11 +164,11 @@ namespace LootVote.Networking
         public void Deserialize(NetworkReader reader)
         {
             VoteId = reader.ReadInt32();
-            Counts = MessageArrays.ReadInts(reader);
-            Skipped = MessageArrays.ReadBools(reader);
-            Declined = MessageArrays.ReadBools(reader);
-            HasVoted = MessageArrays.ReadBools(reader);
-            VotedFor = MessageArrays.ReadInts(reader);
+            Counts = MessageArrays.Read(reader, reader.ReadInt32);
+            Skipped = MessageArrays.Read(reader, reader.ReadBoolean);
+            Declined = MessageArrays.Read(reader, reader.ReadBoolean);
+            HasVoted = MessageArrays.Read(reader, reader.ReadBoolean);
+            VotedFor = MessageArrays.Read(reader, reader.ReadInt32);
             VotedCount = reader.ReadInt32();
             VoterCount = reader.ReadInt32();
             QueuedCount = reader.ReadInt32();
