@@ -121,7 +121,9 @@ namespace RoR2
 
 	public static class Chat
 	{
-		static readonly Regex _tags = new Regex("<.*?>");
+		// Rich text as TextMeshPro reads it: its own tags go, what is inside noparse and anything
+		// else in angle brackets is shown as typed.
+		static readonly Regex _tags = new Regex("<noparse>(.*?)</noparse>|</?(?:style|color|size|b|i|u|s|sprite|link|align|mark|sub|sup|alpha)(?:=[^>]*)?>");
 
 		public abstract class ChatMessageBase
 		{
@@ -148,7 +150,7 @@ namespace RoR2
 
 		internal static void Print(string text)
 		{
-			string plain = _tags.Replace(text, "");
+			string plain = _tags.Replace(text, match => match.Groups[1].Value);
 			log.Add(plain);
 			Console.WriteLine("[chat] " + plain);
 		}
