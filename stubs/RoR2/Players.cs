@@ -31,6 +31,7 @@ namespace RoR2
 	{
 		static readonly List<NetworkUser> _instances = new List<NetworkUser>();
 		static uint _nextNetId = 1;
+		static readonly List<string> _accounts = new List<string>();
 
 		public static ReadOnlyCollection<NetworkUser> readOnlyInstancesList => _instances.Where(user => user).ToList().AsReadOnly();
 
@@ -42,14 +43,19 @@ namespace RoR2
 
 		#region Stand-in host side
 		// A player connects: a user, a master with an inventory, and a body of the next survivor.
-		// Ids carry a numeric platform id. The first to join on a host is the local player.
+		// Ids carry a numeric platform id, the same for a name in every run and on every rejoin, as
+		// an account's is. The first to join on a host is the local player.
 		public static NetworkUser Join(string name, bool isLocal = false)
 		{
 			uint netId = _nextNetId++;
+			if (!_accounts.Contains(name.ToLowerInvariant()))
+			{
+				_accounts.Add(name.ToLowerInvariant());
+			}
 			var user = new GameObject(name + "User").AddComponent<NetworkUser>();
 			user.userName = name;
 			user.netId = new NetworkInstanceId(netId);
-			user.id = new NetworkUserId(76561190000000000UL + netId, "");
+			user.id = new NetworkUserId(76561190000000001UL + (ulong)_accounts.IndexOf(name.ToLowerInvariant()), "");
 			user.isLocalPlayer = isLocal;
 			user.connectionToClient = new NetworkConnection { connectionId = isLocal ? 0 : (int)netId, playerName = name };
 
