@@ -77,12 +77,14 @@ namespace UnityEngine.EventSystems
 			_pointerOver = target;
 		}
 
-		// The stand-in's own: a click selects the object, then runs its button if it can be used.
+		// The stand-in's own: a click on a button that can be used selects it, then runs it. As in
+		// Unity, a button that can't be used takes no selection; the old one is dropped.
 		public void Click(GameObject target)
 		{
-			SetSelectedGameObject(target);
 			UI.Button button = target.GetComponent<UI.Button>();
-			if (button && button.interactable && target.activeInHierarchy)
+			bool usable = button && button.interactable && target.activeInHierarchy;
+			SetSelectedGameObject(usable ? target : null);
+			if (usable)
 			{
 				button.onClick.Invoke();
 			}
