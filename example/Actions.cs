@@ -52,7 +52,7 @@ scrap <player> <item>             a player scraps an item from their inventory
 recycler <player> | recycle <player> <pickup #>
 boss [other]                      the teleporter's boss dies (other: a boss group that isn't the teleporter's)
 command on|off                    the Command artifact
-strand <n>                        the next n droplets never land
+strand <n> | land                 the next n droplets never land | the stuck ones land now
 chat <text>                       you type a line in the chat box (/sr ... included)
 sr <player> add|remove|clear [<item>]   a remote player's soft-reserve request
 reserves                          the soft reserves as your client holds them
@@ -191,6 +191,9 @@ quit";
 					break;
 				case "strand":
 					PickupDropletController.strandNext = int.Parse(Word(words, 1));
+					break;
+				case "land":
+					EngineHost.FindAll<PickupDropletController>().ForEach(droplet => droplet.CreatePickup());
 					break;
 				case "chat":
 					ChatBox.Type(rest);
