@@ -1,7 +1,7 @@
 // Stand-in for the game's pickups (RoR2): droplets that land a moment after they are thrown and
 // become pickups, pickups that a player grabs (asked GetInteractability first, then AttemptGrant,
-// which gives the item and removes the pickup), and the Recycler. Spawn, Grab and strandNext are
-// the stand-in's own host side.
+// which gives the item and removes the pickup, or leaves swapped-out equipment in its place), and
+// the Recycler. Spawn, Grab and strandNext are the stand-in's own host side.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -93,12 +93,14 @@ namespace RoR2
 			return body && body.healthComponent.alive ? Interactability.Available : Interactability.Disabled;
 		})(this, activator);
 
-		// The item goes into the body's inventory; equipment takes the active slot and what was
-		// held there drops where the pickup was.
+		// The item goes into the body's inventory and the pickup goes. Equipment takes the active
+		// slot, and as in the game the pickup stays, turned into what was held there, if anything.
 		public void AttemptGrant(CharacterBody body) => On.RoR2.GenericPickupController.ChainAttemptGrant((self, grantee) =>
 		{
-			PickupDef def = PickupCatalog.GetPickupDef(self.pickup.pickupIndex);
+			UniquePickup granted = self.pickup;
+			PickupDef def = PickupCatalog.GetPickupDef(granted.pickupIndex);
 			Inventory inventory = grantee.inventory;
+			EquipmentIndex held = EquipmentIndex.None;
 			if (def.itemIndex != ItemIndex.None)
 			{
 				inventory.GiveItemPermanent(def.itemIndex);
@@ -106,15 +108,19 @@ namespace RoR2
 			else
 			{
 				var location = inventory.activeEquipmentLocation;
-				EquipmentIndex held = inventory.GetEquipmentIndex(ref location);
+				held = inventory.GetEquipmentIndex(ref location);
 				inventory.SetEquipmentIndex(def.equipmentIndex, ref location);
-				if (held != EquipmentIndex.None)
-				{
-					PickupDropletController.CreatePickupDroplet(new UniquePickup(PickupCatalog.FindPickupIndex(held)), self.transform.position, Vector3.up * 15f, false);
-				}
 			}
-			SendPickupMessage(grantee.master, self.pickup);
-			Destroy(self.gameObject);
+			SendPickupMessage(grantee.master, granted);
+			if (held != EquipmentIndex.None)
+			{
+				self.pickup = new UniquePickup(PickupCatalog.FindPickupIndex(held));
+				Console.WriteLine($"[world] {self.pickup.pickupIndex} lies on the ground");
+			}
+			else
+			{
+				Destroy(self.gameObject);
+			}
 		})(this, body);
 
 		public static void SendPickupMessage(CharacterMaster master, UniquePickup pickup)
@@ -124,9 +130,10 @@ namespace RoR2
 		}
 
 		#region Stand-in host side
-		public static GenericPickupController Spawn(PickupIndex pickupIndex, Vector3 position)
+		// Temporary and rental pickups too.
+		public static GenericPickupController Spawn(UniquePickup pickup, Vector3 position)
 		{
-			var info = new CreatePickupInfo { position = position, pickup = new UniquePickup(pickupIndex) };
+			var info = new CreatePickupInfo { position = position, pickup = pickup };
 			return CreatePickup(ref info);
 		}
 
