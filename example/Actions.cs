@@ -34,10 +34,10 @@ namespace Example
 set <key> <value>                 change a setting on the settings page
 start <you> [<player>...]         start a run; the first player is you, the host
 join <player> | leave <player> | die <player>
-spawn <item> [near <player>]      a pickup appears near a player (you by default)
+spawn [temp|rental] <item> [near <player>]   a pickup appears near a player (you by default)
 pickups                           the pickups lying on the ground, numbered
 grab <player> [<pickup #>]        a player grabs a pickup (the newest by default)
-vote <player> <player>|skip|decline   a remote player's vote
+vote <player> <player>|skip|decline [<vote id>]   a remote player's vote (on the open vote by default)
 split <player> take|reject|give <player>   a remote player's split choice
 wait <seconds>                    time passes
 stage | end                       leave the stage for the next one | end the run
@@ -126,7 +126,7 @@ quit";
 					Pickup(words, 2).Grab(Body(Word(words, 1)));
 					break;
 				case "vote":
-					Vote(Player(Word(words, 1)), Word(words, 2));
+					Vote(Player(Word(words, 1)), Word(words, 2), words.Length > 3 ? int.Parse(words[3]) : VoteClientState.VoteId);
 					break;
 				case "split":
 					Split(Player(Word(words, 1)), Word(words, 2), words.Length > 3 ? words[3] : null);
@@ -244,7 +244,10 @@ quit";
 		static void Spawn(string rest)
 		{
 			string[] parts = rest.Split(" near ");
-			GenericPickupController.Spawn(Item(parts[0]), Near(parts.Length > 1 ? parts[1] : null));
+			string[] kind = parts[0].Split(' ', 2);
+			bool temp = kind[0] == "temp", rental = kind[0] == "rental";
+			var pickup = new UniquePickup(Item(temp || rental ? kind.ElementAtOrDefault(1) ?? "" : parts[0])) { isTempItem = temp, isRental = rental };
+			GenericPickupController.Spawn(pickup, Near(parts.Length > 1 ? parts[1] : null));
 		}
 
 		static void Scrap(NetworkUser player, string itemName)
@@ -258,13 +261,14 @@ quit";
 			new ScrappingToIdle { scrappedItem = itemIndex, position = Near(player.userName) }.OnEnter();
 		}
 
-		// The message the remote player's client sends from its vote card.
-		static void Vote(NetworkUser voter, string choice)
+		// The message the remote player's client sends from its vote card; a late one carries an
+		// earlier vote's id.
+		static void Vote(NetworkUser voter, string choice, int voteId)
 		{
 			int candidateIndex = choice == "skip" ? VoteManager.SkipVoteIndex
 				: choice == "decline" ? VoteManager.DeclineVoteIndex
 				: Candidate(VoteClientState.Candidates, choice);
-			new VoteCastMessage { VoteId = VoteClientState.VoteId, VoterNetId = voter.netId, CandidateIndex = candidateIndex }.Send(NetworkDestination.Server);
+			new VoteCastMessage { VoteId = voteId, VoterNetId = voter.netId, CandidateIndex = candidateIndex }.Send(NetworkDestination.Server);
 		}
 
 		// The message the remote player's client sends from its split card.
