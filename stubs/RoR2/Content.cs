@@ -119,8 +119,6 @@ namespace RoR2
 
 		internal static string Token(string name) => new string(name.ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray());
 
-		public static int itemCount => _defs.Count;
-
 		public static IEnumerable<ItemIndex> allItems => _defs.Select(def => def.itemIndex);
 
 		public static ItemDef GetItemDef(ItemIndex itemIndex) => (int)itemIndex >= 0 && (int)itemIndex < _defs.Count ? _defs[(int)itemIndex] : null;

@@ -19,9 +19,7 @@ namespace RoR2
 
 		public List<PickupIndex> availableTier1DropList = DropList(ItemTier.Tier1);
 		public List<PickupIndex> availableTier2DropList = DropList(ItemTier.Tier2);
-		public List<PickupIndex> availableTier3DropList = DropList(ItemTier.Tier3);
 		public List<PickupIndex> availableBossDropList = DropList(ItemTier.Boss);
-		public List<PickupIndex> availableLunarItemDropList = DropList(ItemTier.Lunar);
 		public List<PickupIndex> availableVoidTier2DropList = DropList(ItemTier.VoidTier2);
 		public List<PickupIndex> availableEquipmentDropList = PickupCatalog.all
 			.Where(def => def.equipmentIndex != EquipmentIndex.None && EquipmentCatalog.GetEquipmentDef(def.equipmentIndex).canDrop && !def.isLunar)

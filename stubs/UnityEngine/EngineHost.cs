@@ -10,7 +10,6 @@ namespace UnityEngine
 	{
 		public static float time { get; internal set; }
 		public static float unscaledTime { get; internal set; }
-		public static float deltaTime { get; internal set; }
 		public static int frameCount { get; internal set; }
 	}
 
@@ -50,7 +49,6 @@ namespace UnityEngine
 		// objects destroyed during the frame go. Keys pressed for this frame are released after it.
 		public static void Frame(params KeyCode[] keys)
 		{
-			Time.deltaTime = FrameSeconds;
 			Time.time += FrameSeconds;
 			Time.unscaledTime += FrameSeconds;
 			Time.frameCount++;

@@ -58,7 +58,6 @@ namespace UnityEngine.Networking
 		}
 
 		public void Write(int value) => _writer.Write(value);
-		public void Write(uint value) => _writer.Write(value);
 		public void Write(byte value) => _writer.Write(value);
 		public void Write(bool value) => _writer.Write(value);
 		public void Write(float value) => _writer.Write(value);
@@ -82,7 +81,6 @@ namespace UnityEngine.Networking
 		}
 
 		public int ReadInt32() => _reader.ReadInt32();
-		public uint ReadUInt32() => _reader.ReadUInt32();
 		public byte ReadByte() => _reader.ReadByte();
 		public bool ReadBoolean() => _reader.ReadBoolean();
 		public float ReadSingle() => _reader.ReadSingle();

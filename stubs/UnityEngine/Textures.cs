@@ -30,8 +30,6 @@ namespace UnityEngine
 
 		public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
 
-		public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
-
 		// Pixels would go to the GPU here; they are already where they are read from.
 		public void Apply()
 		{
@@ -41,8 +39,7 @@ namespace UnityEngine
 	public class Sprite : Object
 	{
 		public Texture2D texture { get; private set; }
-		public Rect rect { get; private set; }
 
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect };
+		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
 	}
 }

@@ -16,18 +16,12 @@ namespace UnityEngine
 		public Vector3 forward = new Vector3(0f, 0f, 1f);
 		public Vector3 right = new Vector3(1f, 0f, 0f);
 
-		public int childCount => _children.Count;
-
-		public Transform GetChild(int index) => _children[index];
-
 		public void SetParent(Transform newParent, bool worldPositionStays)
 		{
 			parent?._children.Remove(this);
 			parent = newParent;
 			newParent?._children.Add(this);
 		}
-
-		public void SetParent(Transform newParent) => SetParent(newParent, true);
 
 		public bool IsChildOf(Transform ancestor)
 		{
