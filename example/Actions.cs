@@ -98,7 +98,7 @@ quit";
 					{
 						throw new ActionException($"the settings page has no {words[1]} that takes {words[2]}");
 					}
-					Console.WriteLine($"{words[1]} is now {ModSettingsManager.Page().First(l => l.Contains($"] {words[1]} =", StringComparison.OrdinalIgnoreCase)).Split(" = ")[1].Split("  (")[0]}");
+					Console.WriteLine($"{words[1]} is now {Loader.Plugin.Config.Entries.First(e => string.Equals(e.Definition.Key, words[1], StringComparison.OrdinalIgnoreCase)).GetSerializedValue()}");
 					break;
 				case "start":
 					Run.Begin(words.Skip(1).ToArray());

@@ -146,9 +146,11 @@ namespace RoR2
 		// What was shown in chat, oldest first, without rich text.
 		public static readonly List<string> log = new List<string>();
 
+		internal static string PlainText(string text) => _tags.Replace(text, match => match.Groups[1].Value);
+
 		internal static void Print(string text)
 		{
-			string plain = _tags.Replace(text, match => match.Groups[1].Value);
+			string plain = PlainText(text);
 			log.Add(plain);
 			Console.WriteLine("[chat] " + plain);
 		}

@@ -3,7 +3,6 @@
 // passthrough. Screen and ChatBox.Type are the stand-in's own host side.
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -41,8 +40,6 @@ namespace RoR2.UI
 
 	public class HUD : MonoBehaviour
 	{
-		static readonly Regex _tags = new Regex("<.*?>");
-
 		public GameObject mainContainer;
 
 		void Awake() => On.RoR2.UI.HUD.ChainAwake(self =>
@@ -99,9 +96,9 @@ namespace RoR2.UI
 				return parts;
 			}
 			TMP_Text text = node.GetComponent<TMP_Text>();
-			if (text && text.enabled && _tags.Replace(text.text, "").Trim().Length > 0)
+			if (text && text.enabled && Chat.PlainText(text.text).Trim().Length > 0)
 			{
-				parts.Add(_tags.Replace(text.text, "").Trim());
+				parts.Add(Chat.PlainText(text.text).Trim());
 			}
 			if (!only)
 			{
