@@ -312,6 +312,8 @@ namespace LootVote
             {
                 _queue.Remove(queued);
                 Unlock(pickupController);
+                // Listeners hear of it as of a vote with no winner, as when the active one is freed.
+                VoteFinished?.Invoke(pickupController, null);
                 // The queue count changed, so clients' cards need updating.
                 BroadcastProgress();
             }

@@ -171,6 +171,16 @@ namespace LootVote.Tests
 		}
 
 		[Fact]
+		public void AQueuedTeleporterYellowRecycledIntoAnItemNotVotedOnLetsTheSplitStart()
+		{
+			Game.Start("Alice", "Bob");
+			Game.Do("recycler Alice", "spawn Ember Ring", "grab Bob", "boss", "wait 2", "leave Bob");
+			int yellow = Pickups().FindIndex(p => PickupCatalog.GetPickupDef(p.pickup.pickupIndex).isBoss) + 1;
+			Game.Do($"recycle Alice {yellow}", "click Force end vote");
+			Assert.Contains("TELEPORTER DROPS", Game.Screen());
+		}
+
+		[Fact]
 		public void PickupsGrabbedDuringAVoteWaitTheirTurn()
 		{
 			Game.Start("Alice", "Bob");
