@@ -294,13 +294,15 @@ namespace LootVote.Ui
                 return false;
             }
 
+            int voteId = VoteId;
             new VoteCastMessage
             {
-                VoteId = VoteId,
+                VoteId = voteId,
                 VoterNetId = user.netId,
                 CandidateIndex = candidateIndex,
             }.Send(NetworkDestination.Server);
-            return true;
+            // On the host the vote can be decided, and the next one started, before Send returns.
+            return Active && VoteId == voteId;
         }
 
         private static void OnRunDestroyed(Run run)

@@ -233,5 +233,16 @@ namespace LootVote.Tests
 			Assert.Equal(4, OnCard<RawImage>("Portrait").Count(portrait => portrait.texture.name.StartsWith("avatar ")));
 			Assert.Equal("avatar " + Game.Player("Bob").id.value, Row("Bob").GetComponentInChildren<RawImage>().texture.name);
 		}
+
+		// Review cases for the vote card.
+
+		[Fact]
+		public void AVoteThatDecidesTheVoteAtOnceIsNotCarriedToTheNextOne()
+		{
+			StartVote("Hopping Feather");
+			Game.Do("set FinalCountdownSeconds 0", "spawn Ember Ring", "grab Carol", "vote Bob Carol", "vote Carol Carol", "press Alpha2");
+			Assert.True(Game.Said("Carol won Hopping Feather"));
+			Assert.Contains("1-3 or [V] to vote  ·  [`] to skip", Game.Screen());
+		}
 	}
 }
