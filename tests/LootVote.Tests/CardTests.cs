@@ -234,8 +234,6 @@ namespace LootVote.Tests
 			Assert.Equal("avatar " + Game.Player("Bob").id.value, Row("Bob").GetComponentInChildren<RawImage>().texture.name);
 		}
 
-		// Review cases for the vote card.
-
 		[Fact]
 		public void AVoteThatDecidesTheVoteAtOnceIsNotCarriedToTheNextOne()
 		{
