@@ -98,7 +98,7 @@ namespace LootVote.Networking
         {
             if (NetworkServer.active)
             {
-                LootVote.SoftReserve.SoftReserveManager.HandleRequest(UserNetId, Action, PickupIndex);
+                SoftReserveManager.HandleRequest(UserNetId, Action, PickupIndex);
             }
         }
     }

@@ -53,7 +53,7 @@ namespace LootVote.SoftReserve
 
         private static void HandleCommand(string args)
         {
-            if (!RoR2.Run.instance)
+            if (!Run.instance)
             {
                 Say("Soft reserves can only be made during a run.");
                 return;

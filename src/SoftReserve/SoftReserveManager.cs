@@ -55,7 +55,7 @@ namespace LootVote.SoftReserve
         public static void HandleRequest(NetworkInstanceId userNetId, SoftReserveAction action, int pickupIndexValue)
         {
             NetworkUser user = FindUser(userNetId);
-            if (!(bool)user || !RoR2.Run.instance)
+            if (!user || !Run.instance)
             {
                 return;
             }
@@ -97,7 +97,7 @@ namespace LootVote.SoftReserve
         }
 
         // A new run starts with no reserves.
-        private static void OnRunStart(RoR2.Run run)
+        private static void OnRunStart(Run run)
         {
             if (!NetworkServer.active)
             {
@@ -109,7 +109,7 @@ namespace LootVote.SoftReserve
 
         private static void OnNetworkUserDiscovered(NetworkUser networkUser)
         {
-            if (NetworkServer.active && RoR2.Run.instance)
+            if (NetworkServer.active && Run.instance)
             {
                 BroadcastSync();
             }
@@ -181,7 +181,7 @@ namespace LootVote.SoftReserve
             list.Clear();
             Chat.SendBroadcastChat(new Chat.SimpleChatMessage
             {
-                baseToken = $"<style=cEvent>{{0}} cleared their soft reserves.</style>",
+                baseToken = "<style=cEvent>{0} cleared their soft reserves.</style>",
                 paramTokens = new[] { Util.EscapeRichTextForTextMeshPro(user.userName) },
             });
             return true;

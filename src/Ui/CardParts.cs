@@ -47,11 +47,11 @@ namespace LootVote.Ui
 			Image panelImage = UiFactory.Image(parent, "Main", BackgroundColor);
 			// The HUD lets movement through only while one of its registered trackers reports the
 			// pointer over a card.
-			hud.RegisterHoverTracker(((Component)panelImage).gameObject.AddComponent<CardHoverTracker>());
+			hud.RegisterHoverTracker(panelImage.gameObject.AddComponent<CardHoverTracker>());
 
 			// Handed back through the out parameter so the caller can hold on to the panel's
 			// border.
-			border = ((Component)panelImage).gameObject.AddComponent<Outline>();
+			border = panelImage.gameObject.AddComponent<Outline>();
 			border.effectColor = BorderColor;
 			// Outline draws the panel's shape shifted by 2 units each way, which gives a 2-unit
 			// rim.
@@ -69,7 +69,7 @@ namespace LootVote.Ui
 		{
 			Image divider = UiFactory.Image(parent, "Divider", DividerColor);
 			UiFactory.Layout(divider, -1f, 2f, -1f);
-			return ((Component)divider).gameObject;
+			return divider.gameObject;
 		}
 
 		/// <summary>
@@ -134,9 +134,9 @@ namespace LootVote.Ui
 		{
 			Image button = UiFactory.Image(parent, label, color);
 			UiFactory.Layout(button, -1f, ButtonHeight);
-			UiFactory.Button(((Component)button).gameObject, button, onClick);
+			UiFactory.Button(button.gameObject, button, onClick);
 
-			HGTextMeshProUGUI text = UiFactory.Text(((Component)button).transform, "Text", 15f, Color.white, TextAlignmentOptions.Center);
+			HGTextMeshProUGUI text = UiFactory.Text(button.transform, "Text", 15f, Color.white, TextAlignmentOptions.Center);
 			text.text = label;
 			text.enableWordWrapping = false;
 			text.overflowMode = TextOverflowModes.Ellipsis;
@@ -198,7 +198,7 @@ namespace LootVote.Ui
 		/// </summary>
 		public static AssetOrDirectReference<Sprite> ShowPickupIcon(Image image, PickupDef pickupDef)
 		{
-			if ((bool)pickupDef.iconSprite)
+			if (pickupDef.iconSprite)
 			{
 				image.sprite = pickupDef.iconSprite;
 				// Null means the sprite was set directly and there is nothing to keep alive.

@@ -128,7 +128,7 @@ namespace LootVote.Ui
 
 			// Built as the last child of the main container so it draws over the rest of the
 			// HUD, and falls back to the HUD itself if there is no container.
-			Transform parent = self.mainContainer ? self.mainContainer.transform : ((Component)self).transform;
+			Transform parent = self.mainContainer ? self.mainContainer.transform : self.transform;
 			RectTransform holder = UiFactory.Create("LootVote", parent);
 			UiFactory.Stretch(holder);
 			holder.gameObject.AddComponent<LootVoteHud>().Build(holder);
