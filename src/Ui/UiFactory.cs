@@ -62,8 +62,7 @@ internal static class UiFactory
     {
         // Taking the parent's layer keeps the object in any layer-based culling the parent is
         // under.
-        var   rectTransform = new GameObject(name, typeof(RectTransform)) { layer = parent.gameObject.layer }.transform;
-        RectTransform rect  = (RectTransform)rectTransform;
+        RectTransform rect = (RectTransform)new GameObject(name, typeof(RectTransform)) { layer = parent.gameObject.layer }.transform;
         // False keeps the local position, size and scale as created instead of preserving world
         // placement under a scaled canvas.
         rect.SetParent(parent, false);

@@ -70,11 +70,7 @@ namespace LootVote.Ui
             MySkipped = false;
             MyDeclined = false;
 
-            var changed = Changed;
-            if (changed != null)
-            {
-                changed();
-            }
+            Changed?.Invoke();
         }
 
         public static void OnVoteProgress(VoteProgressMessage message)
@@ -112,11 +108,7 @@ namespace LootVote.Ui
                 MyVote = -1;
             }
 
-            var changed = Changed;
-            if (changed != null)
-            {
-                changed();
-            }
+            Changed?.Invoke();
         }
 
         public static bool HasTimer()
@@ -138,11 +130,7 @@ namespace LootVote.Ui
 
             Active = false;
 
-            var changed = Changed;
-            if (changed != null)
-            {
-                changed();
-            }
+            Changed?.Invoke();
         }
 
         public static bool CanVoteFor(int candidateIndex)
@@ -169,11 +157,7 @@ namespace LootVote.Ui
             MySkipped = false;
             MyDeclined = false;
 
-            var changed = Changed;
-            if (changed != null)
-            {
-                changed();
-            }
+            Changed?.Invoke();
         }
 
         public static void Skip()
@@ -187,11 +171,7 @@ namespace LootVote.Ui
             MySkipped = true;
             MyDeclined = false;
 
-            var changed = Changed;
-            if (changed != null)
-            {
-                changed();
-            }
+            Changed?.Invoke();
         }
 
         public static void Decline()
@@ -205,11 +185,7 @@ namespace LootVote.Ui
             MySkipped = false;
             MyDeclined = true;
 
-            var changed = Changed;
-            if (changed != null)
-            {
-                changed();
-            }
+            Changed?.Invoke();
         }
 
         // A spectator has nothing to do.
@@ -309,11 +285,7 @@ namespace LootVote.Ui
         {
             Active = false;
 
-            var changed = Changed;
-            if (changed != null)
-            {
-                changed();
-            }
+            Changed?.Invoke();
         }
     }
 }
