@@ -17,7 +17,7 @@ namespace LootVote
 	/// Risk of Options is optional and used only when it is loaded.
 	/// </summary>
 	[BepInDependency("com.bepis.r2api.networking", BepInDependency.DependencyFlags.HardDependency)]
-	[BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
+	[BepInDependency(RiskOfOptionsCompat.PluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
 	[R2API.Utils.NetworkCompatibility(R2API.Utils.CompatibilityLevel.EveryoneMustHaveMod, R2API.Utils.VersionStrictness.EveryoneNeedSameModVersion)]
 	[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 	public class LootVotePlugin : BaseUnityPlugin
@@ -71,7 +71,7 @@ namespace LootVote
 			SceneExitController.onBeginExit += OnBeginStageExit;
 
 			// Runs only when Risk of Options is installed.
-			if (Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions"))
+			if (Chainloader.PluginInfos.ContainsKey(RiskOfOptionsCompat.PluginGuid))
 			{
 				RiskOfOptionsCompat.Init();
 			}

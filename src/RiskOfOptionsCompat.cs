@@ -24,14 +24,14 @@ namespace LootVote
             ModSettingsManager.AddOption(new KeyBindOption(LootVoteConfig.DeclineKey));
             ModSettingsManager.AddOption(new CheckBoxOption(LootVoteConfig.UseSteamAvatars));
             ModSettingsManager.AddOption(new CheckBoxOption(LootVoteConfig.MinimiseAfterVoting));
-            var minimiseDelaySliderConfig = new StepSliderConfig { min = 0, max = 10, increment = 0.25f };
+            var minimiseDelaySliderConfig = new StepSliderConfig { min = 0, max = LootVoteConfig.MaxMinimiseDelaySeconds, increment = 0.25f };
             ModSettingsManager.AddOption(new StepSliderOption(LootVoteConfig.MinimiseDelaySeconds, minimiseDelaySliderConfig));
 
             // What gets voted on
             ModSettingsManager.AddOption(new ChoiceOption(LootVoteConfig.TieBreak));
-            var voteTimerSliderConfig = new IntSliderConfig { min = 0, max = 300 };
+            var voteTimerSliderConfig = new IntSliderConfig { min = 0, max = LootVoteConfig.MaxVoteTimerSeconds };
             ModSettingsManager.AddOption(new IntSliderOption(LootVoteConfig.VoteTimerSeconds, voteTimerSliderConfig));
-            var countdownSliderConfig = new IntSliderConfig { min = 0, max = 30 };
+            var countdownSliderConfig = new IntSliderConfig { min = 0, max = LootVoteConfig.MaxFinalCountdownSeconds };
             ModSettingsManager.AddOption(new IntSliderOption(LootVoteConfig.FinalCountdownSeconds, countdownSliderConfig));
             foreach (var votePoolOption in new[]
             {
@@ -47,7 +47,7 @@ namespace LootVote
             }
 
             // Soft reserve
-            var reserveSliderConfig = new IntSliderConfig { min = 0, max = 10 };
+            var reserveSliderConfig = new IntSliderConfig { min = 0, max = LootVoteConfig.MaxSoftReserveSlots };
             ModSettingsManager.AddOption(new IntSliderOption(LootVoteConfig.SoftReserveSlots, reserveSliderConfig));
         }
     }

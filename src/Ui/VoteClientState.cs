@@ -162,7 +162,7 @@ namespace LootVote.Ui
 
         public static void Skip()
         {
-            if (!Send(-1))
+            if (!Send(VoteManager.SkipVoteIndex))
             {
                 return;
             }
@@ -176,7 +176,7 @@ namespace LootVote.Ui
 
         public static void Decline()
         {
-            if (!Send(-2))
+            if (!Send(VoteManager.DeclineVoteIndex))
             {
                 return;
             }
