@@ -159,7 +159,7 @@ internal class SplitCard : MonoBehaviour
         _giveLabel.text = "Give my share to:";
         _giveButtons    = UiFactory.Create("GiveButtons", parent);
         GridLayoutGroup layout = _giveButtons.gameObject.AddComponent<GridLayoutGroup>();
-        layout.cellSize        = new Vector2(_giveButtonWidth, _portraitSize);
+        layout.cellSize        = new Vector2(_giveButtonWidth, CardParts.ButtonHeight);
         layout.spacing         = new Vector2(6f, 6f);
         layout.constraint      = GridLayoutGroup.Constraint.FixedColumnCount;
         layout.constraintCount = _giveButtonsPerRow;

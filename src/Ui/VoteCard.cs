@@ -326,7 +326,7 @@ internal class VoteCard : MonoBehaviour
         _bottomRows = UiFactory.Create("BottomRows", front.transform);
         UiFactory.Vertical(_bottomRows, 3f);
 
-        _footer = UiFactory.Text(front.transform, "Footer", _numberLabelWidth, CardParts.SubtleTextColor, TextAlignmentOptions.Left);
+        _footer = UiFactory.Text(front.transform, "Footer", 14f, CardParts.SubtleTextColor, TextAlignmentOptions.Left);
         _forceEndButton = CardParts.CreateTextButton(front.transform, "Force end vote", CardParts.ForceEndColor, VoteManager.ForceEnd).gameObject;
 
         // Subscribed only after every field is built, since Refresh touches them all.
@@ -413,7 +413,7 @@ internal class VoteCard : MonoBehaviour
 
         _itemName = UiFactory.Text(text, "Name", _itemNameSize, Color.white, TextAlignmentOptions.Left);
         _itemName.fontStyle = FontStyles.Bold;
-        _itemDescription = UiFactory.Text(text, "Description", _numberLabelWidth, CardParts.SubtleTextColor, TextAlignmentOptions.TopLeft);
+        _itemDescription = UiFactory.Text(text, "Description", 14f, CardParts.SubtleTextColor, TextAlignmentOptions.TopLeft);
 
         // The minimised header trades the description for who is winning.
         _leaderLine = UiFactory.Create("Leader", text);
@@ -422,7 +422,7 @@ internal class VoteCard : MonoBehaviour
         _leaderPortraitSlot = UiFactory.Create("Portrait", _leaderLine);
         UiFactory.Horizontal(_leaderPortraitSlot, 0f);
 
-        _leaderText = UiFactory.Text(_leaderLine, "Text", _numberLabelWidth, Color.white, TextAlignmentOptions.Left);
+        _leaderText = UiFactory.Text(_leaderLine, "Text", 14f, Color.white, TextAlignmentOptions.Left);
         UiFactory.Layout(_leaderText, -1f, -1f, 1f);
     }
 
@@ -473,7 +473,7 @@ internal class VoteCard : MonoBehaviour
         // Strips are as tall as the full item name text, 22.
         UiFactory.Layout(strip, -1f, _itemNameSize);
 
-        HGTextMeshProUGUI text = UiFactory.Text(strip.transform, "Text", _numberLabelWidth, textColor, TextAlignmentOptions.Center);
+        HGTextMeshProUGUI text = UiFactory.Text(strip.transform, "Text", 14f, textColor, TextAlignmentOptions.Center);
         text.text = label;
         text.fontStyle = FontStyles.Bold;
         UiFactory.Stretch(text.rectTransform, 0f);
@@ -762,7 +762,7 @@ internal class VoteCard : MonoBehaviour
         // A number before each row marks which key votes for it, but only while number key voting is on.
         if (NumberKeysEnabled() && number <= _maxNumberKeys)
         {
-            HGTextMeshProUGUI label = UiFactory.Text(row.transform, "Number", _numberLabelWidth, CardParts.SubtleTextColor, TextAlignmentOptions.Center);
+            HGTextMeshProUGUI label = UiFactory.Text(row.transform, "Number", 14f, CardParts.SubtleTextColor, TextAlignmentOptions.Center);
             label.text = number.ToString();
             label.fontStyle = FontStyles.Bold;
             UiFactory.Layout(label, _numberLabelWidth);
@@ -792,7 +792,7 @@ internal class VoteCard : MonoBehaviour
         RectTransform strip = UiFactory.Create("Voters", row);
         UiFactory.Horizontal(strip, _voterPortraitSpacing).childAlignment = TextAnchor.MiddleRight;
         // Each slot takes 18, a 16 portrait plus 2 spacing. Five slots give 90.
-        float width = visible * _minimisedItemNameSize;
+        float width = visible * (_voterPortraitSize + _voterPortraitSpacing);
         UiFactory.Layout(strip, width, -1f);
 
         List<int> voters = VoteClientState.VotersFor(candidateIndex);
