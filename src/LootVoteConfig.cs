@@ -82,9 +82,8 @@ namespace LootVote
 			LunarNeedsSelfVote = config.Bind("Voting", "LunarNeedsSelfVote", true, "Lunar items and lunar equipment (which have downsides) only go to a player who voted for themselves. If nobody did, the item is left for anyone to pick up.");
 			VoidNeedsSelfVote = config.Bind("Voting", "VoidNeedsSelfVote", true, "Void items (which corrupt your normal items) only go to a player who voted for themselves. If nobody did, the item is left for anyone to pick up.");
 			EquipmentNeedsSelfVote = config.Bind("Voting", "EquipmentNeedsSelfVote", true, "Equipment (which replaces the equipment you're holding) only goes to a player who voted for themselves. If nobody did, it is left for anyone to pick up. Lunar equipment follows LunarNeedsSelfVote instead.");
-			// The default reuses MaxFinalCountdownSeconds, so it is 30 seconds. Changing that
-			// constant also changes this default. The range is 0 to 300.
-			VoteTimerSeconds = config.Bind("Voting", "TimerSeconds", MaxFinalCountdownSeconds, new ConfigDescription(
+			// Defaults to 30 seconds, range 0 to 300.
+			VoteTimerSeconds = config.Bind("Voting", "TimerSeconds", 30, new ConfigDescription(
 				"Seconds before a vote ends with the votes cast so far. If nobody voted, a soft reserver gets the item, otherwise the player who picked it up. 0 waits for everyone to vote.",
 				new AcceptableValueRange<int>(0, MaxVoteTimerSeconds)));
 			// Defaults to 2 seconds, range 0 to 30.

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using R2API.Networking;
 using LootVote.Networking;
 using LootVote.SoftReserve;
-using Announce = RoR2.Chat;
 using On;
 using RoR2;
 using UnityEngine;
@@ -59,12 +58,12 @@ namespace LootVote
 
         private static void AnnounceOwnReserve(NetworkUser user, PickupIndex pickupIndex)
         {
-            var notice = new Announce.SimpleChatMessage
+            var notice = new Chat.SimpleChatMessage
             {
                 baseToken = "<style=cEvent>{0} took their soft-reserved {1}.</style>",
                 paramTokens = new[] { Util.EscapeRichTextForTextMeshPro(user.userName), VoteManager.ColoredPickupName(pickupIndex) }
             };
-            Announce.SendBroadcastChat(notice);
+            Chat.SendBroadcastChat(notice);
         }
 
         private static Interactability OnGetInteractability(
