@@ -33,7 +33,7 @@ namespace LootVote
             ModSettingsManager.AddOption(new IntSliderOption(LootVoteConfig.VoteTimerSeconds, voteTimerSliderConfig));
             var countdownSliderConfig = new IntSliderConfig { min = 0, max = LootVoteConfig.MaxFinalCountdownSeconds };
             ModSettingsManager.AddOption(new IntSliderOption(LootVoteConfig.FinalCountdownSeconds, countdownSliderConfig));
-            foreach (var votePoolOption in new[]
+            foreach (var toggle in new[]
             {
                 LootVoteConfig.White, LootVoteConfig.Green, LootVoteConfig.Red, LootVoteConfig.Boss, LootVoteConfig.Lunar,
                 LootVoteConfig.Void, LootVoteConfig.Equipment, LootVoteConfig.LunarEquipment, LootVoteConfig.OtherTiers,
@@ -43,7 +43,7 @@ namespace LootVote
                 LootVoteConfig.SoloTestMode
             })
             {
-                ModSettingsManager.AddOption(new CheckBoxOption(votePoolOption));
+                ModSettingsManager.AddOption(new CheckBoxOption(toggle));
             }
 
             // Soft reserve

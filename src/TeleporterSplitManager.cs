@@ -395,10 +395,10 @@ namespace LootVote
 			// Items holds only live droplets. The loop below clears every entry, destroyed ones
 			// included, from _held.
 			List<GenericPickupController> items = batch.Held.FindAll(pickupController => pickupController);
-			foreach (GenericPickupController gone in batch.Held)
+			foreach (GenericPickupController pickupController in batch.Held)
 			{
 				// No matter how this ends, the mod holds none of this batch any more
-				_held.Remove(gone);
+				_held.Remove(pickupController);
 			}
 			// Counts come back in candidate order. A null result is the no-claims case.
 			int[] counts = SplitAllocation.Allocate(items.Count, batch.ExpectedCount, players, _random);
@@ -424,7 +424,7 @@ namespace LootVote
 			for (int i = 0; i < counts.Length; i++)
 			{
 				NetworkUser user = session.Candidates[i];
-				List<string> gifted = new List<string>();
+				List<string> received = new List<string>();
 				// This stops at the end of the list even if the counts add up to more than the
 				// items available.
 				for (int j = 0; j < counts[i] && next < items.Count; j++)
@@ -434,15 +434,15 @@ namespace LootVote
 					// Failed deliveries are left out of the announcement.
 					if (ItemDelivery.Deliver(pickupController, user))
 					{
-						gifted.Add(VoteManager.ColoredPickupName(pickup));
+						received.Add(VoteManager.ColoredPickupName(pickup));
 					}
 				}
-				if (gifted.Count > 0)
+				if (received.Count > 0)
 				{
 					// Player names are escaped so they can't inject rich-text tags into the chat
 					// line.
 					string name = Util.EscapeRichTextForTextMeshPro(user.userName);
-					parts.Add($"{name} got {ItemSummary.Join(gifted)}");
+					parts.Add($"{name} got {ItemSummary.Join(received)}");
 				}
 			}
 			Announce("Teleporter split: " + string.Join("; ", parts) + ".");

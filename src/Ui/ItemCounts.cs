@@ -85,13 +85,13 @@ namespace LootVote.Ui
 			}
 
 			// The void tiers are summed into one number, shown in a void tier's colour.
-			int voidfall = 0;
+			int voidCount = 0;
 			foreach (ItemTier tier in _voidTiers)
 			{
-				voidfall += inventory.GetTotalItemCountOfTier(tier);
+				voidCount += inventory.GetTotalItemCountOfTier(tier);
 			}
 			// The summed void count takes VoidTier2's colour.
-			numbers.Add(Number(voidfall, ItemTier.VoidTier2));
+			numbers.Add(Number(voidCount, ItemTier.VoidTier2));
 
 			// Six numbers, two spaces apart, always in this order: Tier1, Tier2, Tier3, Boss,
 			// Lunar, void.
